@@ -31,7 +31,7 @@ public sealed class Launcher : IDisposable
 
     public string Minecraft => Path.Combine(Home, ".minecraft");
 
-    public bool Exited => process.WaitForExit(30000) && process.ExitCode == 0;
+    public bool ExitsCleanly() => process.WaitForExit(30000) && process.ExitCode == 0;
 
     public void Send(string json) => process.StandardInput.WriteLine(json);
 

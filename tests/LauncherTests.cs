@@ -25,7 +25,7 @@ public class LauncherTests
         launcher.Send("{\"command\":\"minimize\"}");
         launcher.WaitForWindow("Iconic");
         launcher.Send("{\"command\":\"close\"}");
-        Assert.True(launcher.Exited);
+        Assert.True(launcher.ExitsCleanly());
     }
 
     [Fact]
