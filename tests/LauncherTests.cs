@@ -47,6 +47,7 @@ public class LauncherTests
         Assert.Equal(new[] { "Steve", "2" }, File.ReadAllLines(Path.Combine(launcher.Minecraft, "launcher_config.txt")));
         Assert.Equal("mod", File.ReadAllText(Path.Combine(launcher.Minecraft, "mods", "survival.jar")));
         Assert.False(File.Exists(Path.Combine(launcher.Minecraft, "patch.zip")));
+        Assert.False(File.Exists(Path.Combine(launcher.Minecraft, "..", "outside.txt")));
         var log = File.ReadAllText(Path.Combine(launcher.Minecraft, "logs", "latest.log"));
         Assert.Contains("Setting user: Steve", log);
         Assert.Contains("-Xmx2048m", log);
@@ -67,7 +68,7 @@ public class LauncherTests
         Assert.Contains("Setting user: Steve", File.ReadAllText(Path.Combine(launcher.Minecraft, "logs", "latest.log")));
     }
 
-    // Serves patch.zip, holding mods/survival.jar, once on localhost:8000
+    // Serves patch.zip, holding mods/survival.jar and ../outside.txt, once on localhost:8000
     private static HttpListener ServePatch()
     {
         var listener = new HttpListener();
@@ -77,9 +78,12 @@ public class LauncherTests
         {
             var response = listener.EndGetContext(result).Response;
             using (var archive = new ZipArchive(response.OutputStream, ZipArchiveMode.Create))
-            using (var mod = new StreamWriter(archive.CreateEntry("mods/survival.jar").Open()))
             {
-                mod.Write("mod");
+                foreach (var name in new[] { "mods/survival.jar", "../outside.txt" })
+                {
+                    using var mod = new StreamWriter(archive.CreateEntry(name).Open());
+                    mod.Write("mod");
+                }
             }
             response.Close();
         }, null);

@@ -182,6 +182,10 @@ public partial class Form1 : Form
                             foreach (var entry in archive.Entries)
                             {
                                 var destinationPath = Path.GetFullPath(Path.Combine(mcPath, entry.FullName));
+                                if (!destinationPath.StartsWith(Path.GetFullPath(mcPath) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) // Outside .minecraft
+                                {
+                                    continue;
+                                }
                                 if (string.IsNullOrEmpty(entry.Name)) // It's a folder
                                 {
                                     Directory.CreateDirectory(destinationPath);
