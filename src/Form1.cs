@@ -177,7 +177,7 @@ public partial class Form1 : Form
                         SendStatus("กำลังติดตั้งม็อด (Installing mods)...");
 
                         // Unzip
-                        using (var archive = System.IO.Compression.ZipFile.OpenRead(zipPath))
+                        using (var archive = ZipFile.OpenRead(zipPath))
                         {
                             foreach (var entry in archive.Entries)
                             {
